@@ -38,7 +38,7 @@ namespace FileToPDF.Plugin.ExportOCR
         private void fileToPDFInstance_pluginLoadSettings(object sender, LoadSettingsEventArgs loadSettingsEventArgs)
         {
             // Only the main tool's settings file is read; other settings file types are ignored.
-            if ((loadSettingsEventArgs.SettingsFileType == SettingsFileType.FileToPDF) && (loadSettingsEventArgs.SettingsXMLDoc != null))
+            if ((loadSettingsEventArgs.SettingsFileType == SettingsFileType.XmlFile) && (loadSettingsEventArgs.SettingsXMLDoc != null))
             {
                 settings.LoadFromXmlNode(loadSettingsEventArgs.SettingsXMLDoc);
             }

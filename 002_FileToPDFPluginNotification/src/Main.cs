@@ -42,7 +42,7 @@ namespace FileToPDF.Plugin.Notification
         #region Private Methods
         private void fileToPDFInstance_pluginLoadSettings(object sender, LoadSettingsEventArgs loadSettingsEventArgs)
         {
-            if (loadSettingsEventArgs.SettingsFileType == SettingsFileType.stXmlFile && loadSettingsEventArgs.SettingsXMLDoc != null)
+            if (loadSettingsEventArgs.SettingsFileType == SettingsFileType.XmlFile && loadSettingsEventArgs.SettingsXMLDoc != null)
             {
                 settings.LoadFromXmlNode( loadSettingsEventArgs.SettingsXMLDoc );
             }

@@ -17,7 +17,9 @@ namespace FileToPDF.Plugin.PDFRendering
         IFileToPDFInstance fileToPDFInstance;
         Settings settings;
 
-        PDFFile pdfFile;
+        // Held as IDisposable: Mono loads the types of a class's fields before its constructor
+        // runs, so a PDFFile field would be loaded before the resolve handler is attached.
+        IDisposable pdfFile;
 
         public PDFRendering()
         {
@@ -164,7 +166,7 @@ namespace FileToPDF.Plugin.PDFRendering
         {
             pdfFile = PDFFile.Open(filePath);
             if (pdfFile != null)
-                pdfFile.SerialNumber = "YOUR-PDFRENDER4NET-SERIAL-NUMBER";
+                ((PDFFile)pdfFile).SerialNumber = "YOUR-PDFRENDER4NET-SERIAL-NUMBER";
 
             return ExitCode.Success;
         }
@@ -212,11 +214,11 @@ namespace FileToPDF.Plugin.PDFRendering
                     {
                         // The resolution is read on every call, so a settings change applies to
                         // the next page rendered.
-                        bitmap = pdfFile.GetBWPageImage(pageNumber, (double)settings.RenderResolution);
+                        bitmap = ((PDFFile)pdfFile).GetBWPageImage(pageNumber, (double)settings.RenderResolution);
                     }
                     else
                     {
-                        bitmap = pdfFile.GetPageImage(pageNumber, (double)settings.RenderResolution);
+                        bitmap = ((PDFFile)pdfFile).GetPageImage(pageNumber, (double)settings.RenderResolution);
                     }
                 }
                 catch (Exception)
