@@ -1,5 +1,7 @@
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using FileToPDF.Plugin.PDFRendering;
 using Xunit;
 
@@ -8,12 +10,22 @@ namespace FileToPDF.Tests
     public class PDFRenderingTests
     {
         [Theory]
-        [InlineData(false, 100, 850, 1100)]
-        [InlineData(true, 72, 612, 792)]
-        public void RendersAPageAtTheSetResolutionInColourOrBlackAndWhite(bool bwFlag, int resolution, int width, int height)
+        [InlineData(false, "100", 850, 1100)]
+        [InlineData(true, "72.0", 612, 792)]
+        public void RendersAPageAtTheSetResolutionInColourOrBlackAndWhite(bool bwFlag, string resolution, int width, int height)
         {
             PDFRendering plugin = new PDFRendering();
-            Host.Load(plugin, Host.NewFolder(), string.Format("<Rendering><Resolution>{0}</Resolution><BWFlag>{1}</BWFlag></Rendering>", resolution, bwFlag));
+            // The settings file's decimal point holds on a machine whose culture writes a comma.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Host.Load(plugin, Host.NewFolder(), string.Format("<Rendering><Resolution>{0}</Resolution><BWFlag>{1}</BWFlag></Rendering>", resolution, bwFlag));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Bitmap bitmap;
             string errorMsg;

@@ -98,6 +98,7 @@ namespace FileToPDF.Plugin.Notification
                     if (hEvent != IntPtr.Zero)
                     {
                         SetEvent(hEvent);
+                        CloseHandle(hEvent);
                     }
                 }
             }
@@ -267,7 +268,10 @@ namespace FileToPDF.Plugin.Notification
             XmlDocument xmlDoc = new XmlDocument();
             try
             {
-                xmlDoc.Load(xmlStream);
+                using (xmlStream)
+                {
+                    xmlDoc.Load(xmlStream);
+                }
             }
             catch
             {
@@ -305,6 +309,9 @@ namespace FileToPDF.Plugin.Notification
 
         [DllImport("kernel32.dll")]
         private static extern bool SetEvent(IntPtr hEvent);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr hObject);
 
         private const uint EVENT_MODIFY_STATE = 0x00000002;
         #endregion // Win32 methods

@@ -103,7 +103,7 @@ namespace FileToPDF.Plugin.PDFRendering
         public bool Load(IFileToPDFInstance fileToPDFInstance)
         {
             this.fileToPDFInstance = fileToPDFInstance;
-            ((ConsoleMessenger)(object)fileToPDFInstance).Write(string.Format("Load plugin: {0} (v{1})",
+            this.fileToPDFInstance.Write(string.Format("Load plugin: {0} (v{1})",
                 this.Name, System.Reflection.Assembly.GetExecutingAssembly().GetName().Version));
 
             settings = new Settings(this.fileToPDFInstance);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 
 using FileToPDF;
@@ -44,9 +45,9 @@ namespace FileToPDF.Plugin.PDFRendering
                 // Rendering
                 sectionNode = applicationSettingsNode.SelectSingleNode("Rendering/Resolution");
                 float renderResolution;
-                // A missing or unparsable value keeps the current resolution. Parsing uses the
-                // current culture, so "150.5" can fail where the decimal separator is a comma.
-                if ((sectionNode != null) && float.TryParse(sectionNode.InnerText, out renderResolution))
+                // A missing or unparsable value keeps the current resolution. The settings file
+                // writes a decimal point whatever the machine's culture, e.g. "150.5".
+                if ((sectionNode != null) && float.TryParse(sectionNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out renderResolution))
                 {
                     this.RenderResolution = renderResolution;
                 }

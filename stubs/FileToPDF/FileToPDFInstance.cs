@@ -7,20 +7,17 @@ using System.Xml;
 
 namespace FileToPDF
 {
-    public class ConsoleMessenger
-    {
-        public void Write(string message)
-        {
-            Console.WriteLine(message);
-        }
-    }
-
-    public class FileToPDFInstance : ConsoleMessenger, IFileToPDFInstance
+    public class FileToPDFInstance : IFileToPDFInstance
     {
         private DocumentTask currentDocument;
         private PageTask currentPage;
 
         public ApplicationBehaviour Behaviour { get; set; }
+
+        public void Write(string message)
+        {
+            Console.WriteLine(message);
+        }
 
         public event EventHandler<LoadSettingsEventArgs> pluginLoadSettings;
         public event EventHandler<NotificationEventArgs> pluginNotification;

@@ -1,5 +1,5 @@
-/* Stand-in for the two kernel32 calls that the Notification plugin makes, OpenEvent and
- * SetEvent, over POSIX named semaphores called "/" + the event's name. */
+/* Stand-in for the three kernel32 calls that the Notification plugin makes, OpenEvent,
+ * SetEvent and CloseHandle, over POSIX named semaphores called "/" + the event's name. */
 #include <fcntl.h>
 #include <semaphore.h>
 #include <stdio.h>
@@ -18,4 +18,9 @@ void *OpenEvent(unsigned int access, int inherit, const char *name)
 int SetEvent(void *handle)
 {
     return sem_post((sem_t *)handle) == 0;
+}
+
+int CloseHandle(void *handle)
+{
+    return sem_close((sem_t *)handle) == 0;
 }
