@@ -1,6 +1,6 @@
 // Stand-in for the PDFRender4NET rendering library, which no registry serves: only the members
-// that 003 calls. Pages are rendered by poppler's pdftoppm; this copy is never licensed, so it
-// writes "Unlicensed" on every page it renders.
+// that the PDFRendering plugin calls. Pages are rendered by poppler's pdftoppm; this copy is never
+// licensed, so it writes "Unlicensed" on every page it renders.
 using System;
 using System.Diagnostics;
 using System.Drawing;
