@@ -97,7 +97,7 @@ namespace FileToPDF.Plugin.ExportOCR
                     // page's text unless the resolved path differs per page.
                     using (System.IO.StreamWriter objSW = new System.IO.StreamWriter(filePath))
                     {
-                        objSW.WriteLine((string)txt);
+                        objSW.WriteLine(txt);
                     }
                 }
             }

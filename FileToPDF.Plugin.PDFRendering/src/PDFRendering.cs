@@ -214,11 +214,11 @@ namespace FileToPDF.Plugin.PDFRendering
                     {
                         // The resolution is read on every call, so a settings change applies to
                         // the next page rendered.
-                        bitmap = ((PDFFile)pdfFile).GetBWPageImage(pageNumber, (double)settings.RenderResolution);
+                        bitmap = ((PDFFile)pdfFile).GetBWPageImage(pageNumber, settings.RenderResolution);
                     }
                     else
                     {
-                        bitmap = ((PDFFile)pdfFile).GetPageImage(pageNumber, (double)settings.RenderResolution);
+                        bitmap = ((PDFFile)pdfFile).GetPageImage(pageNumber, settings.RenderResolution);
                     }
                 }
                 catch (Exception)
