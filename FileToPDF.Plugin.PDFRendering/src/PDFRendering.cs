@@ -35,19 +35,19 @@ namespace FileToPDF.Plugin.PDFRendering
         /// </summary>
         static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            string dllToLoadNameSpace = null;
+            string dllResourceName = null;
 
             AssemblyName loadAssemblyName = new AssemblyName(args.Name);
 
             if (string.Compare(loadAssemblyName.Name, "O2S.Components.PDFRender4NET", true) == 0)
-                dllToLoadNameSpace = "FileToPDF.Plugin.PDFRendering.Lib.O2S.Components.PDFRender4NET.dll";
+                dllResourceName = "FileToPDF.Plugin.PDFRendering.Lib.O2S.Components.PDFRender4NET.dll";
 
 
-            if (!string.IsNullOrEmpty(dllToLoadNameSpace))
+            if (!string.IsNullOrEmpty(dllResourceName))
             {
                 try
                 {
-                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(dllToLoadNameSpace))
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(dllResourceName))
                     {
                         if (stream == null)
                             return null;
